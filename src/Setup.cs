@@ -52,7 +52,7 @@ class Setup : Form {
     // A random temp name keeps concurrent runs from colliding with CreateNew in Extract.
     string path = Path.Combine(Path.GetTempPath(), "hw-webview-" + Guid.NewGuid().ToString("N") + ".exe");
     try {
-      Extract("edge", path, "AA0D34BC63AE42C4F6164C2EE6ECFDF573004A2D073234EF23394A8D8ADA2577");
+      Extract("edge", path, "D787E854FEBAF38A298D884DE45E241BFCB79FE952067764D39C70839CCDE22A");
       using var process = Process.Start(new ProcessStartInfo(path, "/silent /install") { UseShellExecute = false });
       process.WaitForExit();
       // The exit code is ignored. Success is judged only by the registry check passing afterwards,
@@ -87,8 +87,8 @@ class Setup : Form {
     string temp = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".tmp"), registry = null;
     bool hasApp = false, hasUn = false;
     try {
-      Extract("app", temp, "FA78E64A0FC4234D3A1F6336DE3FB6F37B7AC92E52C905D91B47A1EA8C9AFDD2"); File.Move(temp, app); hasApp = true;
-      Extract("un", temp, "DD7F5C9E1A5B49B75408B8F1C4793479B288429F7167C5D29812AEB01A7FB4FC"); File.Move(temp, un); hasUn = true;
+      Extract("app", temp, "FDCFB583E70D596F187F708AD9C7DEBCBFBB0390D27AFDF325AEB62AF5CF7DE8"); File.Move(temp, app); hasApp = true;
+      Extract("un", temp, "FBA23BC7E04A7C2023515732AE04D66902CA5E13D3A623BCED698AFA451392A3"); File.Move(temp, un); hasUn = true;
       if (!test) {
         using (var key = Registry.CurrentUser.CreateSubKey(Reg)) {
           // This is set before any value is written, so a failure partway through the writes still
