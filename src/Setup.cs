@@ -22,7 +22,7 @@ class Setup : Form {
   /// Returns the digest as uppercase hex with no dashes, so it can be compared with `!=` against
   /// the uppercase constants.
   /// </summary>
-  static string Signature(string path) {
+  static string Digest(string path) {
     using var hash = SHA256.Create();
     using var file = File.OpenRead(path);
     return BitConverter.ToString(hash.ComputeHash(file)).Replace("-", "");
@@ -45,7 +45,7 @@ class Setup : Form {
     using (var input = Assembly.GetExecutingAssembly().GetManifestResourceStream(id))
     using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
       input.CopyTo(output);
-    if (Signature(path) != digest) throw new IOException("Контрольна сума не збігається.");
+    if (Digest(path) != digest) throw new IOException("Контрольна сума не збігається.");
   }
   static void Runtime() {
     if (WebView()) return;
